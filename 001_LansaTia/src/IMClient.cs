@@ -44,6 +44,13 @@ namespace LansaTia
 		/// </summary>
 		private IMClientAsyncOperation asyncOperation;
 
+		public IMClient()
+		{
+			MyContactManager = new IMContactManager();
+			MyConversationManager = new IMConversationManager();
+			MyState = ClientState.ucClientStateSignedIn;
+		}
+
 		~IMClient()
 		{
 		}

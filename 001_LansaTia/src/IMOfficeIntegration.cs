@@ -66,11 +66,19 @@ namespace LansaTia
 
 			regServices = new RegistrationServices();
 			// LocalServer with MultipleUse means one class factory in this process serves every
-			// activation. The returned cookie is needed to revoke it in CleanupCOM.
-			cookieOfficeIntegration = regServices.RegisterTypeForComClients(
-				typeof(IMOfficeIntegration),
-				RegistrationClassContext.LocalServer,
-				RegistrationConnectionType.MultipleUse);
+			// activation. The returned cookie is needed to revoke it in CleanupCOM. Without COM
+			// (Mono) this throws; the cookie stays 0 and the start goes on.
+			try
+			{
+				cookieOfficeIntegration = regServices.RegisterTypeForComClients(
+					typeof(IMOfficeIntegration),
+					RegistrationClassContext.LocalServer,
+					RegistrationConnectionType.MultipleUse);
+			}
+			catch (Exception e)
+			{
+				Log.Error("couldn't register COM class factory, exception: {0}", e.Message);
+			}
 
 			// Forces a collection every 5 s, with the first after 5 s. This lets finalizers of
 			// released objects run, including the Unlock in ReferenceCountedObject, so lockCount
