@@ -63,3 +63,80 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    using System.Collections.Generic;
+    using System.Net;
+    using System.Net.Sockets;
+    using Newtonsoft.Json.Linq;
+    using WebSocketSharp;
+    using WebSocketSharp.Server;
+
+    /// <summary>
+    /// The test's own integration service: a WebSocket server on this machine whose port is
+    /// written to wiscfg.txt. It answers authorize with AuthorizeStatus and keeps what it receives.
+    /// </summary>
+    public class TestService : IDisposable
+    {
+        public class Session : WebSocketBehavior
+        {
+            protected override void OnMessage(MessageEventArgs e)
+            {
+                var message = JObject.Parse(e.Data);
+                lock (Received) Received.Add(message);
+                if ((string)message["msgdata"]?["command"] == "authorize")
+                {
+                    Send(new JObject { ["message"] = "R_OUTLOOK", ["id"] = message["id"], ["msgdata"] = new JObject { ["type"] = "authorize", ["status"] = AuthorizeStatus } }.ToString());
+                }
+                Answer?.Invoke(this, message);
+            }
+
+            public void Reply(string text)
+            {
+                Send(text);
+            }
+        }
+
+        public static string AuthorizeStatus = "authorized";
+        public static Action<Session, JObject> Answer;
+        public static readonly List<JObject> Received = new List<JObject>();
+
+        readonly WebSocketServer server;
+        readonly string config = Path.Combine(LansaTia.Util.GetUserDataDirectory(), "Talrira", "WIService", "wiscfg.txt");
+
+        public TestService(string authorizeStatus = "authorized")
+        {
+            AuthorizeStatus = authorizeStatus;
+            Answer = null;
+            lock (Received) Received.Clear();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new WebSocketServer(IPAddress.Loopback, Port, false);
+            server.AddWebSocketService<Session>("/");
+            server.Start();
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "oiwss:" + Port);
+        }
+
+        public int Port { get; }
+
+        public bool HasReceived(string type)
+        {
+            lock (Received) return Received.Exists(m => (string)m["msgdata"]?["type"] == type || (string)m["msgdata"]?["command"] == type);
+        }
+
+        public void Broadcast(string text)
+        {
+            server.WebSocketServices["/"].Sessions.Broadcast(text);
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            File.Delete(config);
+        }
+    }
+}

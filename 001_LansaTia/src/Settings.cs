@@ -60,6 +60,7 @@ namespace LansaTia
         public static void Load()
         {
             Data data = null;
+            Log.Information("loading settings from '{0}'", Util.GetHomePath() + "settings.json");
             try
             {
                 if (File.Exists(Util.GetHomePath() + "settings.json"))
