@@ -255,6 +255,9 @@ namespace LansaTia
             aTimer.Enabled = true;
 
             Application.Run();
+
+            // Stopped with the loop, so no refresh writes the registry back while Deinit cleans it.
+            aTimer.Stop();
         }
 
         /// <summary>

@@ -92,7 +92,7 @@ namespace LansaTia
             // to the raw URI. An empty uris array throws here.
             if(videoUri == null)
             {
-                IMContact imContact = Model.LookupIMData(uris[0]);
+                IMContact imContact = Model.LookupIMData(Util.Normalize(uris[0]));
                 if (imContact != null && imContact.ExtPhone != null)
                 {
                     videoUri = imContact.ExtPhone;
