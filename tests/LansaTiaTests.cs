@@ -88,6 +88,7 @@ namespace Tests
                 finally
                 {
                     process.Kill();
+                    process.WaitForExit();
                     Registry.CurrentUser.DeleteSubKeyTree(@"Software\IM Providers", false);
                 }
             }

@@ -1129,16 +1129,26 @@ namespace LansaTia
 
                            Log.Debug("adding lookup result {0}", uri);
 
-                           // Both branches store the new data under the contact's uri; the lookup
-                           // then maps to that uri so ProcessRemovedLookups can drop it by
-                           // address.
-                           if (updatedContacts_.ContainsKey(uri) || contacts_.ContainsKey(uri))
+                           // A contact already queued in this cycle only gains the address. Any
+                           // other result is queued for ProcessContactUpdates with the address; a
+                           // contact not documented yet is new, so it is subscribed and its changes
+                           // come through OnContactInformationChanged. The lookup then maps to the
+                           // uri so ProcessRemovedLookups can drop it by address.
+                           if (updatedContacts_.ContainsKey(uri))
                            {
-                              contacts_[uri]=newContactData;
+                              updatedContacts_[uri].Lookups.Add(lookup);
                            }
                            else
                            {
-                              contacts_[uri] = newContactData;
+                              newContactData.IsNew = !contacts_.ContainsKey(uri);
+                              if (newContactData.IsNew)
+                              {
+                                 contact.OnContactInformationChanged += OnContactInformationChanged;
+                                 subscriptions_[0].AddContact(contact);
+                                 subscriptions_[0].Subscribe(ContactSubscriptionRefreshRate.ucSubscriptionFreshnessHigh, subscriptionInfo_);
+                              }
+                              newContactData.Lookups.Add(lookup);
+                              updatedContacts_[uri] = newContactData;
                            }
                            lookups_[lookup] = uri;
                         }
