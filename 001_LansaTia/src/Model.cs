@@ -35,6 +35,9 @@ namespace LansaTia {
 
 			[JsonProperty("isConferenceApiSupported")]
 			public bool IsConferenceApiSupported { get; set; }
+
+			[JsonProperty("app")]
+			public string App { get; set; }
 		}
 		private static CollaborationUser UserData = new CollaborationUser();
 
@@ -828,6 +831,7 @@ namespace LansaTia {
 				UserData.Language = data.Language;
 				UserData.License = data.License;
 				UserData.IsConferenceApiSupported = data.IsConferenceApiSupported;
+				UserData.App = data.App;
 			}
 		}
 
@@ -840,6 +844,7 @@ namespace LansaTia {
 				resp.Language = UserData.Language;
 				resp.License = UserData.License;
 				resp.IsConferenceApiSupported = UserData.IsConferenceApiSupported;
+				resp.App = UserData.App;
 			}
 			return resp;
 		}

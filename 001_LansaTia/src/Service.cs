@@ -413,7 +413,8 @@ namespace LansaTia
                 Extension = notification.MsgData.Extension,
                 Language = notification.MsgData.Language,
                 License = notification.MsgData.License,
-                IsConferenceApiSupported = notification.MsgData.SupportedFeatures.Contains("httprequest")
+                IsConferenceApiSupported = notification.MsgData.SupportedFeatures.Contains("httprequest"),
+                App = notification.MsgData.App
             });
         }
 
@@ -701,6 +702,8 @@ namespace LansaTia
                 public string License { get; set; }
                 [JsonProperty(PropertyName = "supportedFeatures")]
                 public List<string> SupportedFeatures { get; set; }
+                [JsonProperty(PropertyName = "app")]
+                public string App { get; set; }
                 public Data() { }
             }
         }
@@ -851,6 +854,29 @@ namespace LansaTia
                 public string Type { get; set; }
                 [JsonProperty(PropertyName = "number")]
                 public string Number { get; set; }
+
+                public Data() { }
+            }
+        }
+
+        /// <summary>
+        /// Tells the service that the add-in's event folder settings changed, so it syncs anew.
+        /// </summary>
+        public class EventResetSync : EventMessage
+        {
+            [JsonProperty(PropertyName = "msgdata")]
+            public Data MsgData;
+
+            public EventResetSync() : base()
+            {
+                MsgData = new Data();
+                MsgData.Type = "reset_sync";
+            }
+
+            public class Data
+            {
+                [JsonProperty(PropertyName = "type")]
+                public string Type { get; set; }
 
                 public Data() { }
             }

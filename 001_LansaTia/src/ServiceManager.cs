@@ -1,13 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Serilog;
+using AddinProtocol = JalvaLin.AddinProtocol;
 
 namespace LansaTia
 {
     public class ServiceManager
     {
         public const int MAX_CONNECTION_ERRORS_LOGGED = 5;
+        public const int HTTP_RESPONSE_TIMEOUT_MS = 10000;
 
         protected Service.PortSettings Settings { get; set; }
         protected bool IsRunning { get; set; }
@@ -214,6 +219,85 @@ namespace LansaTia
             }
             catch { }
             return res;
+        }
+
+        /// <summary>
+        /// Asks the service for a conference (an http request it makes to the PBX) and then for the
+        /// dial-in numbers, each answered by an httpresponse under the request's id. Error is
+        /// "not_supported" when the user data says the PBX has no conference API, "timeout" when
+        /// no answer comes in time, else the status the service answers with.
+        /// </summary>
+        public AddinProtocol.ConferenceResponse_Collaboration SendConferenceRequest_Collaboration(AddinProtocol.ConferenceRequest_Collaboration request)
+        {
+            var user = Model.GetUserData();
+            var response = new AddinProtocol.ConferenceResponse_Collaboration { Id = request.Id, Language = user.Language };
+            if (!user.IsConferenceApiSupported)
+            {
+                response.Error = "not_supported";
+                return response;
+            }
+
+            var conferenceRequest = new Service.RequestPostConference();
+            conferenceRequest.MsgData.Params.Url = string.Format("https://{0}/api/v1/collaboration/conference", user.Host);
+            conferenceRequest.MsgData.Params.Method = "POST";
+            conferenceRequest.MsgData.Params.Headers["Content-Type"] = "application/json";
+            conferenceRequest.MsgData.Params.Timeout = HTTP_RESPONSE_TIMEOUT_MS / 1000;
+            conferenceRequest.MsgData.Params.Body = request.Conference;
+            var conference = SendForHttpResponse<Service.CommandHttpResponseConference>(conferenceRequest);
+            if (conference == null || conference.MsgData.Status != "success")
+            {
+                response.Error = conference == null ? "timeout" : conference.MsgData.Status;
+                return response;
+            }
+            response.Conference = conference.MsgData.Response.Result;
+
+            var dialInRequest = new Service.RequestGetDialInNumbers();
+            dialInRequest.MsgData.Params.Url = string.Format("https://{0}/api/v1/collaboration/dialin", user.Host);
+            dialInRequest.MsgData.Params.Method = "GET";
+            dialInRequest.MsgData.Params.Timeout = HTTP_RESPONSE_TIMEOUT_MS / 1000;
+            var dialIn = SendForHttpResponse<Service.CommandHttpResponseDialInNumbers>(dialInRequest);
+            response.DialInNumbers = dialIn?.MsgData.Response?.Result ?? new Dictionary<string, AddinProtocol.DialInData>();
+            return response;
+        }
+
+        /// <summary>
+        /// The channel request goes out like the conference request, with the channel as its body;
+        /// nothing waits for its answer.
+        /// </summary>
+        public void SendConferenceRequest_Xbees(AddinProtocol.ConferenceRequest_Xbees request)
+        {
+            var message = JObject.FromObject(new Service.RequestPostConference());
+            message["msgdata"]["params"]["url"] = string.Format("https://{0}/api/v1/xbees/channel", Model.GetUserData().Host);
+            message["msgdata"]["params"]["method"] = "POST";
+            message["msgdata"]["params"]["timeout"] = HTTP_RESPONSE_TIMEOUT_MS / 1000;
+            message["msgdata"]["params"]["body"] = JObject.FromObject(request);
+            SendText(message.ToString(Formatting.None));
+        }
+
+        /// <summary>
+        /// Null when no answer came within HTTP_RESPONSE_TIMEOUT_MS or it could not be read.
+        /// </summary>
+        private T SendForHttpResponse<T>(Service.Message request) where T : class
+        {
+            Send(request);
+            for (int waited = 0; waited < HTTP_RESPONSE_TIMEOUT_MS; waited += 100)
+            {
+                if (HasHttpResponse(request.Id))
+                {
+                    try
+                    {
+                        return JsonConvert.DeserializeObject<T>(GetHttpResponse(request.Id));
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("couldn't read http response: " + e.Message);
+                        return null;
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            Log.Warning("no http response for request " + request.Id);
+            return null;
         }
     }
 }

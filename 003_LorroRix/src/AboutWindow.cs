@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Reflection;
+using LansaTia;
 using LorroRix.Properties;
 
 namespace LorroRix

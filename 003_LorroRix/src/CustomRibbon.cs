@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Serilog;
+using LansaTia;
 using Application = Microsoft.Office.Interop.Outlook.Application;
 using Exception = System.Exception;
 using Office = Microsoft.Office;

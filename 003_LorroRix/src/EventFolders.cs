@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Serilog;
+using LansaTia;
 using System;
 using System.Collections.Generic;
 using System.IO;

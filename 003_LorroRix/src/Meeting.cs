@@ -1,7 +1,8 @@
 using Microsoft.Office.Interop.Outlook;
 using Newtonsoft.Json;
 using Serilog;
-using JalvaLin.AddinProtocol;
+using LansaTia;
+using static JalvaLin.AddinProtocol;
 using System;
 using System.Collections.Generic;
 using System.Linq;

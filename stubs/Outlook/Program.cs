@@ -1,13 +1,22 @@
-// Stand-in for Outlook, the host of LansaTia.exe: it starts LansaTia the way COM starts a local
-// server (its entry point, in this process, on its own thread), creates IMOfficeIntegration the
-// way the class factory would and then makes only the calls Outlook makes, one command a line:
+// Stand-in for Outlook, the host of LansaTia.exe and of the add-in: it starts LansaTia the way
+// COM starts a local server (its entry point, in this process, on its own thread), creates
+// IMOfficeIntegration the way the class factory would, loads the add-in (AddIn.cs) and then makes
+// only the calls Outlook makes, one command a line:
 //
 //   contact <uri>            availability, name, activity, location, e-mails and phones
 //   watch <uri>              looks the contact up, subscribes and prints each change event
 //   call|video|chat <uri>    starts a conversation (the service gets the call event)
 //   photo <uri>              reads the contact's photo stream
 //   self                     the self contact
-//   quit                     ends LansaTia's message loop as Windows does at logoff
+//   ribbon <id>              the add-in's ribbon XML (Microsoft.Outlook.Explorer or .Appointment)
+//   invoke <callback> [tag] [pressed]   calls a ribbon callback and prints what it returns
+//   close                    closes the dialogs the add-in opened
+//   new                      a new meeting in its inspector; subject <text>, to <address>,
+//                            body (location, text and links), send
+//   quit                     stops the add-in and ends LansaTia's message loop as Windows does
+//                            at logoff
+//
+//   OutlookStandIn.exe [user address, default jane@example.com]
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -144,6 +153,7 @@ namespace OutlookStandIn
         public static void Main(string[] args)
         {
             StartLansaTia();
+            StartAddIn(args.Length > 0 ? args[0] : "jane@example.com");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -152,7 +162,7 @@ namespace OutlookStandIn
                 if (words[0] == "quit") break;
                 try
                 {
-                    if (!Presence(words[0], argument) && words[0].Length > 0)
+                    if (!Presence(words[0], argument) && !AddInCommand(words[0], argument) && words[0].Length > 0)
                     {
                         Console.WriteLine("unknown command '{0}'", words[0]);
                     }
@@ -162,6 +172,7 @@ namespace OutlookStandIn
                     Console.WriteLine("error: {0}", e.Message);
                 }
             }
+            addIn.Shutdown();
             System.Windows.Forms.Application.Exit();
             server.Join();
         }

@@ -1,4 +1,4 @@
-namespace LansaTia.Properties {
+namespace LorroRix.Properties {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -26,7 +26,7 @@ namespace LansaTia.Properties {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("LansaTia.Properties.Resources", typeof(Resources).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("LorroRix.Properties.Resources", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -57,6 +57,34 @@ namespace LansaTia.Properties {
         internal static System.Drawing.Bitmap talrira_oi_logo {
             get {
                 object obj = ResourceManager.GetObject("talrira_oi_logo", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap talrira_icon_64x64x32 {
+            get {
+                object obj = ResourceManager.GetObject("talrira_icon_64x64x32", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap x_bees_icon_64x64x32 {
+            get {
+                object obj = ResourceManager.GetObject("x_bees_icon_64x64x32", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap collaboration7_icon_64x64x32 {
+            get {
+                object obj = ResourceManager.GetObject("collaboration7_icon_64x64x32", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap x_hoppers_icon_64x64x32 {
+            get {
+                object obj = ResourceManager.GetObject("x_hoppers_icon_64x64x32", resourceCulture);
                 return ((System.Drawing.Bitmap)(obj));
             }
         }

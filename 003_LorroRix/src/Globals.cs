@@ -1,0 +1,10 @@
+namespace LorroRix
+{
+    /// <summary>
+    /// The running add-in, set when Outlook creates it.
+    /// </summary>
+    public static class Globals
+    {
+        public static ThisAddIn ThisAddIn { get; set; }
+    }
+}
