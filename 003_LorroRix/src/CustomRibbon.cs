@@ -334,6 +334,64 @@ namespace LorroRix
         }
 
         /// <summary>
+        /// New meeting button of the calendar: once the licence allows it, a meeting is created,
+        /// displayed and handled as a Talrira meeting.
+        /// </summary>
+        public void OnNewMeetingButtonAction(Office.Core.IRibbonControl control)
+        {
+            Serilog.Log.Information("button action, tag '{0}'", control.Tag);
+            if (!CheckLicense())
+            {
+                Meeting.ShowErrorMessage("wrong_license", true, GetWindowHandle(Globals.ThisAddIn.Application.ActiveWindow()));
+                return;
+            }
+
+            var item = (AppointmentItem)Globals.ThisAddIn.Application.CreateItem(OlItemType.olAppointmentItem);
+            item.MeetingStatus = OlMeetingStatus.olMeeting;
+            item.Display();
+            Meeting.AddTalriraItem(item);
+            Meeting.OnAppointmentCreated(item);
+        }
+
+        /// <summary>
+        /// The same for the appointment open in the inspector.
+        /// </summary>
+        public void OnExistingMeetingButtonAction(Office.Core.IRibbonControl control)
+        {
+            Serilog.Log.Information("button action, tag '{0}'", control.Tag);
+            if (!CheckLicense())
+            {
+                Meeting.ShowErrorMessage("wrong_license", true, GetWindowHandle(control.Context));
+                return;
+            }
+
+            var item = (control.Context as Outlook.Inspector).CurrentItem as AppointmentItem;
+            Meeting.AddTalriraItem(item);
+            Meeting.OnAppointmentCreated(item);
+        }
+
+        /// <summary>
+        /// The handle of an Outlook window, as the parent of a message box; zero when unknown.
+        /// </summary>
+        private static IntPtr GetWindowHandle(object window)
+        {
+            IntPtr hWnd = IntPtr.Zero;
+            try
+            {
+                var owin = window as IOleWindow;
+                if (owin != null)
+                {
+                    owin.GetWindow(out hWnd);
+                }
+            }
+            catch (Exception e)
+            {
+                Serilog.Log.Error("couldn't get window handle: {0}", e.Message);
+            }
+            return hWnd;
+        }
+
+        /// <summary>
         /// Only "basic" and "essential" return false; any other value, null included, returns true.
         /// </summary>
         public bool CheckLicense()
@@ -345,7 +403,7 @@ namespace LorroRix
         /// Only items whose MeetingStatus is olMeeting are passed on. Failures are logged and not
         /// rethrown.
         /// </summary>
-        void ItemSend(AppointmentItem item)
+        internal void ItemSend(AppointmentItem item)
         {
             try
             {

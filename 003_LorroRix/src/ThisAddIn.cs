@@ -20,6 +20,11 @@ namespace LorroRix
 
         public Outlook.Application Application { get; private set; }
 
+        /// <summary>
+        /// Held so that its ItemChange events keep coming.
+        /// </summary>
+        private Outlook.MAPIFolder calendar;
+
         public static ServiceManager Service { get; private set; }
 
         public static bool IsEnabled { get; private set; }
@@ -46,6 +51,9 @@ namespace LorroRix
             EventFolders.Load(null);
             Service = new ServiceManager();
             Service.Connect();
+            calendar = Application.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
+            calendar.Items.ItemChange += OnCalendarItemChange;
+            Application.Inspectors.NewInspector += OnNewInspector;
             IsEnabled = true;
         }
 
@@ -56,9 +64,38 @@ namespace LorroRix
             Service.Disconnect();
         }
 
+        /// <summary>
+        /// The ribbon also sees the items Outlook sends.
+        /// </summary>
         public Microsoft.Office.Core.IRibbonExtensibility CreateRibbonExtensibilityObject()
         {
-            return new CustomRibbon();
+            var ribbon = new CustomRibbon();
+            Application.ItemSend += (object item, ref bool cancel) =>
+            {
+                if (item is Outlook.AppointmentItem)
+                {
+                    ribbon.ItemSend((Outlook.AppointmentItem)item);
+                }
+            };
+            return ribbon;
+        }
+
+        private void OnCalendarItemChange(object item)
+        {
+            var appointment = item as Outlook.AppointmentItem;
+            if (appointment != null)
+            {
+                Meeting.OnItemChanged(appointment.EntryID, calendar.StoreID);
+            }
+        }
+
+        private void OnNewInspector(Outlook.Inspector inspector)
+        {
+            var appointment = inspector.CurrentItem as Outlook.AppointmentItem;
+            if (appointment != null)
+            {
+                inspector.Close += () => Meeting.OnAppointmentInspectorClosed(appointment);
+            }
         }
 
         public static bool IsCollaboration6()

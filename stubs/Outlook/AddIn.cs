@@ -22,7 +22,20 @@ namespace OutlookStandIn
 
         static void StartAddIn(string userAddress)
         {
+            var ready = new ManualResetEvent(false);
+            var windows = new Thread(() =>
+            {
+                Window.Handle = new Form { Text = "Outlook" }.Handle;
+                ready.Set();
+                Application.Run();
+            });
+            windows.SetApartmentState(ApartmentState.STA);
+            windows.IsBackground = true;
+            windows.Start();
+            ready.WaitOne();
+
             outlook = new OutlookApplication(userAddress);
+            ((Outlook.Inspectors)outlook).NewInspector += inspector => appointment = (Appointment)inspector.CurrentItem;
             addIn = new ThisAddIn(outlook);
             addIn.Startup();
             ribbon = addIn.CreateRibbonExtensibilityObject();

@@ -11,9 +11,14 @@ using Word = Microsoft.Office.Interop.Word;
 
 namespace OutlookStandIn
 {
+    /// <summary>
+    /// Outlook's windows are real windows, whose handle owns the add-in's dialogs and message
+    /// boxes: here they all stand on the handle of one hidden form.
+    /// </summary>
     public class Window : IOleWindow
     {
-        public void GetWindow(out IntPtr phwnd) { phwnd = IntPtr.Zero; }
+        public static IntPtr Handle;
+        public void GetWindow(out IntPtr phwnd) { phwnd = Handle; }
         public void ContextSensitiveHelp(bool fEnterMode) { }
     }
 
