@@ -88,6 +88,12 @@ namespace Tests
                 if ((string)message["msgdata"]?["command"] == "authorize")
                 {
                     Send(new JObject { ["message"] = "R_OUTLOOK", ["id"] = message["id"], ["msgdata"] = new JObject { ["type"] = "authorize", ["status"] = AuthorizeStatus } }.ToString());
+                    if (User != null)
+                    {
+                        var user = (JObject)User.DeepClone();
+                        user["type"] = "collaboration_data";
+                        Send(new JObject { ["message"] = "E_OUTLOOK", ["id"] = "user", ["msgdata"] = user }.ToString());
+                    }
                 }
                 Answer?.Invoke(this, message);
             }
@@ -99,6 +105,7 @@ namespace Tests
         }
 
         public static string AuthorizeStatus = "authorized";
+        public static JObject User;
         public static Action<Session, JObject> Answer;
         public static readonly List<JObject> Received = new List<JObject>();
 
@@ -108,6 +115,7 @@ namespace Tests
         public TestService(string authorizeStatus = "authorized")
         {
             AuthorizeStatus = authorizeStatus;
+            User = null;
             Answer = null;
             lock (Received) Received.Clear();
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -122,6 +130,14 @@ namespace Tests
         }
 
         public int Port { get; }
+
+        /// <summary>
+        /// The http requests received, newest last.
+        /// </summary>
+        public List<JObject> HttpRequests()
+        {
+            lock (Received) return Received.FindAll(m => (string)m["msgdata"]?["type"] == "httprequest");
+        }
 
         public bool HasReceived(string type)
         {

@@ -67,7 +67,6 @@ namespace Tests
         [Fact]
         public void ConversationsSendTheCallEventWithTheExtension()
         {
-            Roster("701", "j7@example.com", "available", "online");
             using (var service = new TestService())
             {
                 App.Service = new ServiceManager();
@@ -75,6 +74,7 @@ namespace Tests
                 try
                 {
                     Assert.True(LansaTiaProcess.WaitFor(() => service.HasReceived("get_all_contacts")));
+                    Roster("701", "j7@example.com", "available", "online");
                     var automation = (IAutomation)new IMOfficeIntegration().GetInterface(Version, OIInterface.oiInterfaceIAutomation);
                     automation.StartConversation(AutomationModalities.uiaConversationModeAudio, new[] { "sip:j7@example.com" }, new AutomationModalitySettings[0], new object[0]);
                     automation.StartConversation(AutomationModalities.uiaConversationModeVideo, new[] { "sip:nobody@example.com" }, new AutomationModalitySettings[0], new object[0]);
