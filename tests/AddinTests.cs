@@ -34,10 +34,11 @@ namespace Tests
                 ["hostName"] = "pbx.test", ["extension"] = "100", ["language"] = language, ["license"] = license, ["app"] = app,
                 ["supportedFeatures"] = new JArray("httprequest"),
             };
+            Model.SetUserData(new Model.CollaborationUser());
             AddIn = new ThisAddIn(Outlook);
             AddIn.Startup();
             Ribbon = (CustomRibbon)AddIn.CreateRibbonExtensibilityObject();
-            Assert.True(LansaTiaProcess.WaitFor(() => ThisAddIn.AppName == app && ThisAddIn.AppLicense == license));
+            Assert.True(LansaTiaProcess.WaitFor(() => Service.HasReceived("get_all_contacts") && ThisAddIn.AppName == app));
         }
 
         public static string EventFoldersFile => Util.GetHomePath() + "event_folders.json";
