@@ -17,14 +17,12 @@ namespace LansaTia
                 key.SetValue("GUID", "{" + IMOfficeIntegration.ClassId + "}");
                 key.SetValue("ProcessName", "LansaTia.exe");
             }
-            WinAPI.OutputDebugString("Installed");
         }
 
         private static void Uninstall()
         {
             LocalServerObject.Unregister(typeof(IMOfficeIntegration));
             Registry.CurrentUser.DeleteSubKeyTree(IMProviderKey, false);
-            WinAPI.OutputDebugString("Uninstalled");
         }
 
         /// <summary>
