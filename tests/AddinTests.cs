@@ -225,15 +225,14 @@ namespace Tests
                 "\"/team\":{\"name\":\"Team\",\"path\":\"/ipm_subtree/team\",\"store_name\":\"Mailbox\",\"is_synced\":true}," +
                 "\"/short\":{\"name\":\"Short\",\"path\":\"\\\\\\\\Mailbox\",\"store_name\":\"Mailbox\"}}}");
             EventFolders.Load(null);
-            EventFolders.Visit(settings =>
-            {
-                Assert.Equal(new[] { "Mailbox//ipm_subtree/calendar", "Mailbox//ipm_subtree/team" }, settings.EventFolders.Keys.OrderBy(k => k));
-                Assert.Equal("/ipm_subtree/calendar", settings.EventFolders["Mailbox//ipm_subtree/calendar"].Path);
-                // an entry under its canonical key wins over one under an old key
-                Assert.False(settings.EventFolders["Mailbox//ipm_subtree/team"].IsSynced);
-                Assert.True(settings.IsMigrating);
-                Assert.Equal(1, settings.Version);
-            });
+            JalvaLin.AddinProtocol.SettingsData settings = null;
+            EventFolders.Visit(s => settings = s);
+            Assert.Equal(new[] { "Mailbox//ipm_subtree/calendar", "Mailbox//ipm_subtree/team" }, settings.EventFolders.Keys.OrderBy(k => k));
+            Assert.Equal("/ipm_subtree/calendar", settings.EventFolders["Mailbox//ipm_subtree/calendar"].Path);
+            // an entry under its canonical key wins over one under an old key
+            Assert.False(settings.EventFolders["Mailbox//ipm_subtree/team"].IsSynced);
+            Assert.True(settings.IsMigrating);
+            Assert.Equal(1, settings.Version);
             File.Delete(Util.GetHomePath() + "settings.json");
         }
     }

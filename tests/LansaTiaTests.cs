@@ -104,12 +104,16 @@ namespace Tests
             }
             try
             {
+                if (Directory.Exists(Util.GetDumpsPath())) Util.DeleteDirectory(Util.GetDumpsPath());
                 using (var process = LansaTiaProcess.Start(""))
                 {
                     Assert.True(process.WaitForExit(30000));
                     Assert.NotEqual(0, process.ExitCode);
                 }
                 Assert.Equal(1, LansaTiaProcess.Value(Registry.CurrentUser, crashing, "OutlookPresenceOnLaunch"));
+                string[] dumps = Directory.GetFiles(Util.GetDumpsPath());
+                Assert.Single(dumps);
+                Assert.StartsWith("MDMP", File.ReadAllText(dumps[0]));
             }
             finally
             {
@@ -154,24 +158,21 @@ namespace Tests
             Directory.CreateDirectory(Util.GetHomePath());
             File.Delete(file);
             Settings.Load();
-            Settings.Visit(s =>
-            {
-                Assert.Equal("info", s.LogLevel);
-                Assert.Equal(7, s.CacheWipeTimeout);
-                Assert.True(s.ShowPhoto);
-                Assert.Equal("<default>", s.LastDomain);
-            });
+            Settings.Data data = null;
+            Settings.Visit(s => data = s);
+            Assert.Equal("info", data.LogLevel);
+            Assert.Equal(7, data.CacheWipeTimeout);
+            Assert.True(data.ShowPhoto);
+            Assert.Equal("<default>", data.LastDomain);
 
             File.WriteAllText(file, "{\"log_level\":\"debug\",\"event_folders\":{\"a\":{\"path\":\"/x\"}}}");
             Settings.Load();
             Settings.Visit(s => s.CacheWipeTimeout = 3);
             Settings.Save();
             Settings.Load();
-            Settings.Visit(s =>
-            {
-                Assert.Equal("debug", s.LogLevel);
-                Assert.Equal(3, s.CacheWipeTimeout);
-            });
+            Settings.Visit(s => data = s);
+            Assert.Equal("debug", data.LogLevel);
+            Assert.Equal(3, data.CacheWipeTimeout);
             Assert.Contains("\"event_folders\"", File.ReadAllText(file));
             File.Delete(file);
             Settings.Load();

@@ -1,14 +1,17 @@
 /*
  * Stand-in for the Windows API entries that LansaTia calls and Mono lacks, mapped with <dllmap>
- * in LansaTia.exe.config: kernel32's OutputDebugStringA and RaiseException, and ole32's
+ * in LansaTia.exe.config: kernel32's OutputDebugStringA and RaiseException, ole32's
  * CreateStreamOnHGlobal, which hands out a read-only COM IStream over the memory block it is
- * given (the managed side calls it through its vtable).
+ * given (the managed side calls it through its vtable), and dbghelp's MiniDumpWriteDump, which
+ * writes the signature MDMP, the process id, the dump type and the process's memory map to the
+ * file it is given (under Mono a FileStream's handle is its file descriptor).
  */
 #include <malloc.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 typedef int32_t HRESULT;
 #define S_OK 0
@@ -140,4 +143,34 @@ HRESULT CreateStreamOnHGlobal(void *block, int delete_on_release, Stream **out)
     s->owns_data = delete_on_release;
     *out = s;
     return S_OK;
+}
+
+static int write_all(int fd, const void *data, size_t size)
+{
+    const uint8_t *p = data;
+    while (size > 0)
+    {
+        ssize_t n = write(fd, p, size);
+        if (n <= 0) return 0;
+        p += n;
+        size -= (size_t)n;
+    }
+    return 1;
+}
+
+int32_t MiniDumpWriteDump(void *process, uint32_t process_id, intptr_t file, int32_t dump_type,
+                          void *exception_param, void *user_stream_param, void *callback_param)
+{
+    uint32_t header[3] = {0x504d444d /* "MDMP" */, process_id, (uint32_t)dump_type};
+    char maps_path[64];
+    snprintf(maps_path, sizeof maps_path, "/proc/%u/maps", process_id);
+    FILE *maps = fopen(maps_path, "rb");
+    if (!maps) return 0;
+    int ok = write_all((int)file, header, sizeof header);
+    char buffer[4096];
+    size_t n;
+    while (ok && (n = fread(buffer, 1, sizeof buffer, maps)) > 0) ok = write_all((int)file, buffer, n);
+    ok = ok && !ferror(maps);
+    fclose(maps);
+    return ok;
 }
