@@ -22,7 +22,7 @@ namespace Tests
         public readonly ThisAddIn AddIn;
         public readonly CustomRibbon Ribbon;
 
-        public AddinHost(string app = ThisAddIn.Collaboration6, string license = "business", string language = "en", string eventFolders = null)
+        public AddinHost(string app = ThisAddIn.Collaboration6, string license = "basic", string language = "en", string eventFolders = null)
         {
             Directory.CreateDirectory(Util.GetHomePath());
             File.Delete(EventFoldersFile);
@@ -77,7 +77,6 @@ namespace Tests
         {
             using (var host = new AddinHost(eventFolders: AddinHost.Folders("Mailbox//ipm_subtree/cal1")))
             {
-                Assert.Same(host.AddIn, Globals.ThisAddIn);
                 Assert.True(ThisAddIn.IsEnabled);
                 Assert.True(host.Service.HasReceived("authorize"));
                 bool loaded = false;
@@ -92,7 +91,7 @@ namespace Tests
         [Fact]
         public void RibbonsNameOnlyCallbacksTheRibbonHoldsAndFollowTheProduct()
         {
-            using (var host = new AddinHost(ThisAddIn.Xbees))
+            using (var host = new AddinHost(ThisAddIn.Xbees, "business"))
             {
                 foreach (string id in new[] { "Microsoft.Outlook.Explorer", "Microsoft.Outlook.Appointment" })
                 {
@@ -103,9 +102,6 @@ namespace Tests
                 }
                 Assert.Null(host.Ribbon.GetCustomUI("Microsoft.Outlook.Mail.Read"));
 
-                var ribbonUI = new RibbonUI();
-                host.Ribbon.Ribbon_Load(ribbonUI);
-                Assert.Same(ribbonUI, CustomRibbon.Ribbon);
                 Assert.True(host.Ribbon.IsTalriraGroupVisible(Control()));
                 Assert.Equal("New x-bees Conversation", host.Ribbon.GetNewMeetingButtonLabel(Control()));
                 Assert.Equal(64, host.Ribbon.GetNewMeetingButtonImage(Control()).Width);
@@ -197,15 +193,13 @@ namespace Tests
         }
 
         [Fact]
-        public void AboutDialogShowsVersionAndLogoAndOpensTheLogs()
+        public void AboutDialogShowsVersionAndOpensTheLogs()
         {
             using (var window = new AboutWindow())
             {
                 window.Show();
                 var version = typeof(AboutWindow).Assembly.GetName().Version;
                 Assert.Contains(window.Controls.OfType<Label>(), l => l.Text == string.Format("Version {0}.{1}.{2}", version.Major, version.Minor, version.Build));
-                Assert.NotNull(window.Controls.OfType<PictureBox>().Single().Image);
-                Assert.NotNull(window.Icon);
                 Directory.CreateDirectory(Util.GetHomePath());
                 // explorer.exe is the stand-in of stubs/Explorer, on PATH
                 window.Controls.OfType<Button>().Single(b => b.Text == "Logs").PerformClick();

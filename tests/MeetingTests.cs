@@ -57,7 +57,7 @@ namespace Tests
         [Fact]
         public void TalriraMeetingGetsAConferenceWithItsInvitation()
         {
-            using (var host = new AddinHost(language: "it"))
+            using (var host = new AddinHost(license: "business", language: "it"))
             {
                 TestService.Answer = AnswerConferences;
                 Appointment item = NewMeeting(host);
@@ -78,7 +78,7 @@ namespace Tests
         [Fact]
         public void XbeesMeetingGetsAChannelAndSendsItsMembers()
         {
-            using (var host = new AddinHost(ThisAddIn.Xbees))
+            using (var host = new AddinHost(ThisAddIn.Xbees, "business"))
             {
                 Appointment item = NewMeeting(host);
                 Match location = Regex.Match(item.Location, "^x-bees: (.{32})$");
@@ -103,7 +103,7 @@ namespace Tests
         [Fact]
         public void LanguagePicksTheStringsAndTheDialInCountries()
         {
-            using (var host = new AddinHost())
+            using (var host = new AddinHost(license: "business"))
             {
                 TestService.Answer = AnswerConferences;
                 var user = Model.GetUserData();
@@ -123,7 +123,7 @@ namespace Tests
         [Fact]
         public void ExistingConferenceLocationKeepsItsConference()
         {
-            using (var host = new AddinHost())
+            using (var host = new AddinHost(license: "business"))
             {
                 TestService.Answer = AnswerConferences;
                 var item = (Appointment)host.Outlook.CreateItem(Outlook.OlItemType.olAppointmentItem);
@@ -144,7 +144,7 @@ namespace Tests
         [Fact]
         public void SubjectChangeOfATalriraMeetingAsksAgain()
         {
-            using (var host = new AddinHost())
+            using (var host = new AddinHost(license: "business"))
             {
                 TestService.Answer = AnswerConferences;
                 Appointment item = NewMeeting(host);
@@ -160,7 +160,7 @@ namespace Tests
         [Fact]
         public void ItemSendActsOnlyForMeetings()
         {
-            using (var host = new AddinHost(ThisAddIn.Xbees))
+            using (var host = new AddinHost(ThisAddIn.Xbees, "business"))
             {
                 Appointment item = NewMeeting(host);
                 ((Collection)item.Recipients).Add(new Person("other@example.com"));
@@ -171,6 +171,40 @@ namespace Tests
                 Assert.True(LansaTiaProcess.WaitFor(() => host.Service.HttpRequests().Count > 0));
                 System.Threading.Thread.Sleep(300);
                 Assert.Single(host.Service.HttpRequests());
+            }
+        }
+
+        [Fact]
+        public void MeetingButtonsShowTheLicenceMessageAndCreateNothingWithoutALicence()
+        {
+            foreach (string license in new[] { "basic", "essential" })
+            using (var host = new AddinHost(license: license))
+            using (var outlookWindow = new System.Windows.Forms.Form())
+            {
+                Window.Handle = outlookWindow.Handle;
+                TestService.Answer = AnswerConferences;
+                var item = (Appointment)host.Outlook.CreateItem(Outlook.OlItemType.olAppointmentItem);
+                item.Display();
+                int count = host.Outlook.Calendar.Appointments.Count, boxes = 0;
+                // the licence message box is modal: a timer on this thread closes it
+                using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+                {
+                    timer.Tick += (sender, e) =>
+                    {
+                        foreach (var box in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(form => form.Modal).ToList())
+                        {
+                            box.Close();
+                            boxes++;
+                        }
+                    };
+                    timer.Start();
+                    host.Ribbon.OnNewMeetingButtonAction(new RibbonControl());
+                    host.Ribbon.OnExistingMeetingButtonAction(new RibbonControl { Context = item.Inspector });
+                }
+                Assert.Equal(2, boxes);
+                Assert.Equal(count, host.Outlook.Calendar.Appointments.Count);
+                Assert.Null(item.Location);
+                Assert.Empty(host.Service.HttpRequests());
             }
         }
 

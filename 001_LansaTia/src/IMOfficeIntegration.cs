@@ -66,8 +66,9 @@ namespace LansaTia
 
 			regServices = new RegistrationServices();
 			// LocalServer with MultipleUse means one class factory in this process serves every
-			// activation. The returned cookie is needed to revoke it in CleanupCOM. Without COM
-			// (Mono) this throws; the cookie stays 0 and the start goes on.
+			// activation. The returned cookie is needed to revoke it in CleanupCOM. Mono has no
+			// COM and throws NotImplementedException; the cookie stays 0 and the start goes on.
+			// Any other failure ends the start.
 			try
 			{
 				cookieOfficeIntegration = regServices.RegisterTypeForComClients(
@@ -75,7 +76,7 @@ namespace LansaTia
 					RegistrationClassContext.LocalServer,
 					RegistrationConnectionType.MultipleUse);
 			}
-			catch (Exception e)
+			catch (NotImplementedException e)
 			{
 				Log.Error("couldn't register COM class factory, exception: {0}", e.Message);
 			}
