@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using JalvaLin;
 using LansaTia;
 using LorroRix;
@@ -179,7 +180,7 @@ namespace Tests
         {
             foreach (string license in new[] { "basic", "essential" })
             using (var host = new AddinHost(license: license))
-            using (var outlookWindow = new System.Windows.Forms.Form())
+            using (var outlookWindow = new Form())
             {
                 Window.Handle = outlookWindow.Handle;
                 TestService.Answer = AnswerConferences;
@@ -187,11 +188,11 @@ namespace Tests
                 item.Display();
                 int count = host.Outlook.Calendar.Appointments.Count, boxes = 0;
                 // the licence message box is modal: a timer on this thread closes it
-                using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+                using (var timer = new Timer { Interval = 200 })
                 {
                     timer.Tick += (sender, e) =>
                     {
-                        foreach (var box in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(form => form.Modal).ToList())
+                        foreach (var box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
                         {
                             box.Close();
                             boxes++;
