@@ -218,7 +218,9 @@ namespace Tests
                 "\"Mailbox//ipm_subtree/team\":{\"name\":\"Team\",\"path\":\"/ipm_subtree/team\",\"store_name\":\"Mailbox\",\"is_synced\":false}," +
                 "\"/team\":{\"name\":\"Team\",\"path\":\"/ipm_subtree/team\",\"store_name\":\"Mailbox\",\"is_synced\":true}," +
                 "\"/short\":{\"name\":\"Short\",\"path\":\"\\\\\\\\Mailbox\",\"store_name\":\"Mailbox\"}}}");
-            EventFolders.Load(null);
+            bool loaded = false;
+            EventFolders.Load(() => loaded = true);
+            Assert.True(loaded);
             JalvaLin.AddinProtocol.SettingsData settings = null;
             EventFolders.Visit(s => settings = s);
             Assert.Equal(new[] { "Mailbox//ipm_subtree/calendar", "Mailbox//ipm_subtree/team" }, settings.EventFolders.Keys.OrderBy(k => k));

@@ -16,7 +16,7 @@ namespace Tests
         static readonly JObject DialIn = JObject.Parse(@"{
             'gb': { 'countryName': 'United Kingdom', 'phones': ['+4420'] }, 'it': { 'countryName': 'Italy', 'phones': ['+3902'] },
             'de': { 'countryName': 'Germany', 'phones': ['+4930'] }, 'at': { 'countryName': 'Austria', 'phones': ['+431'] },
-            'en-us': { 'countryName': 'United States', 'phones': ['+1212'] }, 'ca': { 'countryName': 'Canada', 'phones': ['+1416'] } }");
+            'us': { 'countryName': 'United States', 'phones': ['+1212'] }, 'ca': { 'countryName': 'Canada', 'phones': ['+1416'] } }");
 
         /// <summary>
         /// The service's side of the http requests: a conference gets the room it names or a new

@@ -297,6 +297,7 @@ namespace LorroRix
             settingsForm.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 
             settingsForm.ShowDialog(new SettingsWindow.SimpleWindow { Handle = ribbonControlParentHWnd });
+            settingsForm.Dispose();
         }
 
         public void OnShowAboutButtonAction(Office.Core.IRibbonControl control)
@@ -331,6 +332,7 @@ namespace LorroRix
             var settingsForm = new AboutWindow();
             settingsForm.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
             settingsForm.ShowDialog(new SettingsWindow.SimpleWindow { Handle = ribbonControlParentHWnd });
+            settingsForm.Dispose();
         }
 
         /// <summary>

@@ -173,6 +173,8 @@ namespace LorroRix
             {
                 Log.Error("Couldn't load settings, exception: " + e.Message);
             }
+
+            callback?.Invoke();
         }
 
         /// <summary>

@@ -106,7 +106,7 @@ namespace LorroRix
                 countryKeys.Add("ee");
             } else if (locale == "en-us") {
                 resultLanguage = "en-us";
-                countryKeys.Add("en-us");
+                countryKeys.Add("us");
                 countryKeys.Add("ca");
             } else {
                 resultLanguage = "en";
