@@ -74,6 +74,12 @@ namespace Tests
         [Fact]
         public void StartRegistersTheRunningProviderAndLogs()
         {
+            // dumps over 4 GiB in all lose the oldest first (a sparse file takes no disk space)
+            Directory.CreateDirectory(Util.GetDumpsPath());
+            string oldDump = Path.Combine(Util.GetDumpsPath(), "1.0.0.0+ok_dump_1.dmp");
+            string newDump = Path.Combine(Util.GetDumpsPath(), "1.0.0.0+ok_dump_2.dmp");
+            using (var dump = File.Create(oldDump)) dump.SetLength(5L << 30);
+            File.WriteAllText(newDump, "MDMP");
             using (var process = LansaTiaProcess.Start(""))
             {
                 try
@@ -84,12 +90,15 @@ namespace Tests
                         "TalriraIMIntegration".Equals(LansaTiaProcess.Value(Registry.CurrentUser, @"Software\IM Providers", "DefaultIMApp"))));
                     Assert.True(LansaTiaProcess.WaitFor(() => LansaTiaProcess.ReadShared(Util.GetHomePath() + "log.txt").Contains("couldn't connect to service")));
                     Assert.False(process.HasExited);
+                    Assert.False(File.Exists(oldDump));
+                    Assert.True(File.Exists(newDump));
                 }
                 finally
                 {
                     process.Kill();
                     process.WaitForExit();
                     Registry.CurrentUser.DeleteSubKeyTree(@"Software\IM Providers", false);
+                    Util.DeleteDirectory(Util.GetDumpsPath());
                 }
             }
         }

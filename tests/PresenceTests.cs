@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.InteropServices;
 using LansaTia;
 using Microsoft.Office.Uc;
@@ -42,7 +43,9 @@ namespace Tests
         [Fact]
         public void PresenceTypedIntoTheServiceReachesOutlookAsValuesAndEvents()
         {
-            ContactManager contacts = Client().ContactManager;
+            LyncClient client = Client();
+            Assert.True(client.SignIn().IsSucceeded);
+            ContactManager contacts = client.ContactManager;
             Contact contact = contacts.GetContactByUri("sip:j6@example.com");
             var changes = new List<ContactInformationType>();
             contact.OnContactInformationChanged += (source, data) => changes.AddRange(data.ChangedContactInformation);
@@ -109,6 +112,8 @@ namespace Tests
             IStream stream = null;
             Assert.True(LansaTiaProcess.WaitFor(() => (stream = contact.GetContactInformation(ContactInformationType.ucPresencePhoto) as IStream) != null));
             Assert.Equal(bytes, ReadAll(stream).Take(bytes.Length));
+            // the download enables no protocol older than TLS 1.2
+            Assert.Equal(0, (int)(ServicePointManager.SecurityProtocol & (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11)));
 
             File.Delete(picture);
             Contact byExtension = contacts.GetContactByUri("801");

@@ -1,3 +1,7 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using LansaTia;
 using Microsoft.Office.Uc;
 using Xunit;
@@ -51,6 +55,16 @@ namespace Tests
             Assert.Equal(ContactAvailability.ucAvailabilityFree, Model.LookupIMData("511").Availability);
             Assert.Equal(ContactAvailability.ucAvailabilityAway, Model.LookupIMData("512").Availability);
             Assert.True(Model.LookupIMData("513").IsFromTeams);
+
+            // a command without a domain goes to the default domain, with or without an envelope
+            foreach (bool envelope in new[] { true, false })
+            {
+                service.ParseMessage(Roster("setpresence", "514", "route4@example.com", "away"));
+                service.ParseMessage(Roster("setpresence", "515", "route5@example.com", "away", envelope).Replace("\"domain\":\"test.domain\",", ""));
+                string domain = null;
+                Settings.Visit(s => domain = s.LastDomain);
+                Assert.Equal("<default>", domain);
+            }
         }
 
         [Fact]
@@ -66,6 +80,47 @@ namespace Tests
             Assert.Equal("N523", Model.LookupIMData("r523@example.com").Name);
             Assert.Null(Model.LookupIMData("r521@example.com").Name);
             Assert.Null(Model.LookupIMData("r522@example.com").Name);
+        }
+
+        [Fact]
+        public void ConnectAgainWaitsForTheLoopThatIsStillConnecting()
+        {
+            // a service that closes each connection unanswered after 6 s
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string config = Path.Combine(Util.GetUserDataDirectory(), "Talrira", "WIService", "wiscfg.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "oiwss:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+            int accepted = 0, open = 0;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        Interlocked.Increment(ref open);
+                        Interlocked.Increment(ref accepted);
+                        new Thread(() => { Thread.Sleep(6000); Interlocked.Decrement(ref open); client.Close(); }) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+            var manager = new ServiceManager();
+            try
+            {
+                manager.Connect();
+                Assert.True(LansaTiaProcess.WaitFor(() => accepted == 1));
+                manager.Connect();
+                // the loop that was connecting has ended before the new one starts
+                Assert.Equal(0, open);
+            }
+            finally
+            {
+                manager.Disconnect();
+                listener.Stop();
+                File.Delete(config);
+            }
         }
 
         [Fact]

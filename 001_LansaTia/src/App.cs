@@ -204,6 +204,8 @@ namespace LansaTia
                     }
                 }
                 else talriraKey.SetValue(context, 0, RegistryValueKind.DWord);
+                talriraKey.Close();
+                hklm.Close();
             }
             catch (Exception e) { Log.Error($"Exception while processing TestCrashing hook: {e}"); }
         }
@@ -364,7 +366,7 @@ namespace LansaTia
             {
                 // The wait is capped at 30 seconds, and zero or negative skips it.
                 if (startupDelay > 30) startupDelay = 30;
-                Log.Information("waiting {0} seconds before start");
+                Log.Information("waiting {0} seconds before start", startupDelay);
                 System.Threading.Thread.Sleep(startupDelay * 1000);
             }
 
@@ -515,18 +517,19 @@ namespace LansaTia
             System.Collections.Generic.List<string> files = new System.Collections.Generic.List<string>();
             foreach (var f in dumpFiles)
             {
-                var ff = f.ToLower().Trim();
-                if (ff.StartsWith("ok_dump_")) {
-                    files.Add(ff);
+                var ff = System.IO.Path.GetFileName(f).ToLower().Trim();
+                if (ff.Contains("+ok_dump_")) {
+                    files.Add(f);
                 }
             }
             files.Sort();
 
-            // Entries leave the front of the sorted list while the total stays above 4 GiB. An
-            // empty list totals 0, so the loop always ends.
+            // Dumps at the front of the sorted list are deleted while the total stays above 4 GiB.
+            // An empty list totals 0, so the loop always ends.
             while (GetFilesSize(App.homePathDumps, files) > FOUR_GB)
             {
                 Log.Information("dumps folder is too large, removing crash dump '"+files[0]+"'");
+                System.IO.File.Delete(files[0]);
                 files.RemoveAt(0);
             }
         }

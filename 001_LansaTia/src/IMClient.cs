@@ -40,9 +40,9 @@ namespace LansaTia
 		}
 
 		/// <summary>
-		/// Never assigned, so SignIn returns null.
+		/// The completed operation SignIn returns.
 		/// </summary>
-		private IMClientAsyncOperation asyncOperation;
+		private IMClientAsyncOperation asyncOperation = new IMClientAsyncOperation();
 
 		public IMClient()
 		{

@@ -32,7 +32,8 @@ namespace LansaTia
 			subscriptions = new List<IMContactManagerSubscription>();
 
 			// One shared operation per outcome, each already complete. Lookup returns the same
-			// success instance to every caller instead of allocating one per call.
+			// success instance to every caller that passes no state, instead of allocating one per
+			// call.
 			succeededOperation = new IMContactManagerAsyncOperation(true);
 			failedOperation = new IMContactManagerAsyncOperation(false);
 
@@ -167,12 +168,12 @@ namespace LansaTia
 		{
 			Log.Information("contact manager lookup '{0}' {1}({2})", lookupString, state, (state != null ? state.GetType().Name : null));
 
-			AsynchronousOperation operation = succeededOperation;
+			AsynchronousOperation operation = state != null ? new IMContactManagerAsyncOperation(true, state) : succeededOperation;
 
 			try
 			{
 				// The cast runs before the lookup. A callback of the wrong type skips the lookup;
-				// the error is logged and the shared success operation is still returned.
+				// the error is logged and the success operation is still returned.
 				_IContactsAndGroupsCallback cb = (_IContactsAndGroupsCallback)callback;
 				IMContact contact = FindContact(lookupString);
 				if (callback != null)

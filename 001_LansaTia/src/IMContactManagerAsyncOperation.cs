@@ -6,7 +6,7 @@ namespace LansaTia
 {
 	/// <summary>
 	/// Operation that is already finished when handed out. IsCompleted is always true and
-	/// StatusCode always 200; only IsSucceeded varies, and it is fixed at construction.
+	/// StatusCode always 200; only IsSucceeded and AsyncState vary, both fixed at construction.
 	/// </summary>
 	[ClassInterface(ClassInterfaceType.None)]
 	[ComVisible(true)]
@@ -15,10 +15,12 @@ namespace LansaTia
 		  IAsynchronousOperation
 	{
 		bool result;
+		object state;
 
-		public IMContactManagerAsyncOperation(bool result)
+		public IMContactManagerAsyncOperation(bool result, object state = null)
 		{
 			this.result = result;
+			this.state = state;
 		}
 
 		#region IAsynchronousOperation Members
@@ -26,7 +28,7 @@ namespace LansaTia
 		public Object AsyncState
 		{
 			// Type.Missing reports that no caller state object is attached.
-			get { return System.Type.Missing; }
+			get { return state ?? System.Type.Missing; }
 		}
 
 		public void CancelOperation()

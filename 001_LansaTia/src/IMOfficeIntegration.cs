@@ -56,7 +56,9 @@ namespace LansaTia
 
 		~IMOfficeIntegration()
 		{
-			weakSelf = null;
+			// A newer instance that is still alive stays tracked.
+			if (weakSelf != null && !weakSelf.IsAlive)
+				weakSelf = null;
 		}
 
 		public static void SetupCOM()

@@ -259,9 +259,9 @@ namespace LansaTia {
 							DateTime untilTs = DateTime.MinValue;
 							try {
 								untilTs = DateTime.Parse(remote.Data.Presence.Until);
+								activity += string.Format(" - until {0:dd/MM/yyyy HH:mm}", untilTs).Replace(".", "/");
 							} catch (Exception) {
 							}
-							activity += string.Format(" - until {0:dd/MM/yyyy HH:mm}", untilTs).Replace(".", "/");
 						}
 						if (summaryAvailability == ContactAvailability.ucAvailabilityOffline) {
 							location = "Offline";
@@ -491,9 +491,10 @@ namespace LansaTia {
 						Log.Information("loaded photo from cache: {0}...", cachePath);
 					} else {
 						Log.Information("downloading photo '{0}' for contact {1}", url, contact.RemoteId);
-						ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-						var client = new System.Net.WebClient();
-						photoData = client.DownloadData(url);
+						ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+						using (var client = new System.Net.WebClient()) {
+							photoData = client.DownloadData(url);
+						}
 						Directory.CreateDirectory(Path.GetDirectoryName(cacheDir));
 						File.WriteAllBytes(cachePath, photoData);
 						Log.Information("loaded photo from web: '{0}' ({1} KB) -> '{2}'", url, photoData.Count() / 1024, cachePath);
@@ -600,6 +601,8 @@ namespace LansaTia {
 			}
 
 			SetRemoteData(domain, contactCache.Items);
+			// SetRemoteData saves the cache again; its age stays that of the loaded data.
+			File.SetLastWriteTime(path, modified);
 		}
 
 		private static void SaveRemoteCache() {
@@ -720,7 +723,7 @@ namespace LansaTia {
 			lock (ContactsLock) {
 				origDomain = Domain;
 			}
-			string path = Util.GetCacheDirectory(Domain);
+			string path = Util.GetCacheDirectory(origDomain);
 			try {
 				File.Delete(path + "/contacts-remote.json");
 			} catch (Exception) { // ignore deletion errors

@@ -694,6 +694,7 @@ namespace LansaTia
             // the defaults of false and 0.
             newSettings.UpAndRunning = (int)key.GetValue("UpAndRunning", 0) == 2;
             newSettings.ProcessId = (int)key.GetValue("ProcessId", 0);
+            key.Close();
 
             bool found = false;
             foreach (var p in System.Diagnostics.Process.GetProcesses())
@@ -1092,16 +1093,25 @@ namespace LansaTia
 
                   // Lookups wait up to 50 seconds, pumping messages in 0.1 s slices, until one
                   // result has arrived per requested address; results can only arrive while this
-                  // loop pumps because OnLookup runs on this thread.
+                  // loop pumps because OnLookup runs on this thread. The lock is released for the
+                  // wait, so AddLookups and RemoveLookups do not block their callers meanwhile.
                   double timeout = 50.0;
                   DateTime timeoutTime = DateTime.UtcNow.AddSeconds(timeout);
                   // The loop ends early once the result count reaches the request count; an
                   // address that yields no result keeps the wait running until the timeout.
-                  while(DateTime.UtcNow <= timeoutTime && accumulator.Contacts.Count < addedLookups.Count)
+                  Monitor.Exit(lookupsLock_);
+                  try
                   {
-                     DateTime loopTime = DateTime.UtcNow.AddSeconds(0.1);
-                     while (DateTime.UtcNow < loopTime)
-                        Application.DoEvents();
+                     while(DateTime.UtcNow <= timeoutTime && accumulator.Contacts.Count < addedLookups.Count)
+                     {
+                        DateTime loopTime = DateTime.UtcNow.AddSeconds(0.1);
+                        while (DateTime.UtcNow < loopTime)
+                           Application.DoEvents();
+                     }
+                  }
+                  finally
+                  {
+                     Monitor.Enter(lookupsLock_);
                   }
 
                   if (accumulator.Contacts.Count < addedLookups.Count)
@@ -1112,18 +1122,15 @@ namespace LansaTia
                   foreach(Contact contact in accumulator.Contacts)
                      Log.Information("accumulated lookup result {0}", contact.Uri);
 
-                  // Pending updates are cleared here, so changes queued by
-                  // OnContactInformationChanged before this point are dropped from this cycle.
-                  updatedContacts_.Clear();
-
                   foreach(Contact contact in accumulator.Contacts)
                   {
                      ContactData newContactData = new ContactData();
                      newContactData.FillWith(contact);
+                     newContactData.Normalize();
 
                      foreach (string lookup in addedLookups)
                      {
-                        if (lookup.Contains(newContactData.Email))
+                        if (lookup == newContactData.Email)
                         {
                            string uri = contact.Uri;
 

@@ -242,16 +242,19 @@ namespace LansaTia
             if (commandMessageParsed.MsgData.Type == "setmypresence")
             {
                 CommandSetMyPresence command = JsonConvert.DeserializeObject<CommandSetMyPresence>(messageString);
+                command.MsgData.Domain = commandMessageParsed.MsgData.Domain;
                 ProcessSetMyPresenceCommand(command);
             }
             else if (commandMessageParsed.MsgData.Type == "setpresence")
             {
                 CommandSetPresence command = JsonConvert.DeserializeObject<CommandSetPresence>(messageString);
+                command.MsgData.Domain = commandMessageParsed.MsgData.Domain;
                 ProcessSetPresenceCommand(command);
             }
             else if (commandMessageParsed.MsgData.Type == "setroster")
             {
                 CommandSetRoster command = JsonConvert.DeserializeObject<CommandSetRoster>(messageString);
+                command.MsgData.Domain = commandMessageParsed.MsgData.Domain;
                 ProcessSetRosterCommand(command);
             }
             else if (commandMessageParsed.MsgData.Type == "httpresponse")
@@ -276,18 +279,21 @@ namespace LansaTia
             if (commandParsed.Type == "setmypresence")
             {
                 CommandSetMyPresence.Data command = JsonConvert.DeserializeObject<CommandSetMyPresence.Data>(messageString);
+                command.Domain = commandParsed.Domain;
                 CommandSetMyPresence wrapCommand = new CommandSetMyPresence { Id = "", Kind = "M_OUTLOOK", MsgData = command };
                 ProcessSetMyPresenceCommand(wrapCommand);
             }
             else if (commandParsed.Type == "setpresence")
             {
                 CommandSetPresence.Data command = JsonConvert.DeserializeObject<CommandSetPresence.Data>(messageString);
+                command.Domain = commandParsed.Domain;
                 CommandSetPresence wrapCommand = new CommandSetPresence { Id = "", Kind = "M_OUTLOOK", MsgData = command };
                 ProcessSetPresenceCommand(wrapCommand);
             }
             else if (commandParsed.Type == "setroster")
             {
                 CommandSetRoster.Data command = JsonConvert.DeserializeObject<CommandSetRoster.Data>(messageString);
+                command.Domain = commandParsed.Domain;
                 CommandSetRoster wrapCommand = new CommandSetRoster { Id = "", Kind = "M_OUTLOOK", MsgData = command };
                 ProcessSetRosterCommand(wrapCommand);
             }

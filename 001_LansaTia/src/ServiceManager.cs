@@ -44,6 +44,10 @@ namespace LansaTia
                                        NotifyFilters.FileName |
                                        NotifyFilters.DirectoryName;
             PortWatcher.Filter = "wiscfg.txt";
+            // Each RunService sets the watcher up again, so the handlers of an earlier one go first.
+            PortWatcher.Changed -= OnSettingsChanged;
+            PortWatcher.Created -= OnSettingsChanged;
+            PortWatcher.Deleted -= OnSettingsChanged;
             PortWatcher.Changed += new FileSystemEventHandler(OnSettingsChanged);
             PortWatcher.Created += new FileSystemEventHandler(OnSettingsChanged);
             PortWatcher.Deleted += new FileSystemEventHandler(OnSettingsChanged);
@@ -148,9 +152,10 @@ namespace LansaTia
 
         public void Connect()
         {
-            // Stops any previous loop first, waiting up to 5 s, so two threads never share
-            // CurrentService.
+            // Stops any previous loop first and waits until it has ended, so two threads never
+            // share CurrentService.
             Disconnect();
+            if (ServiceThread != null) ServiceThread.Join();
             var s = Service.ReadPortSettings();
             Settings = s;
             ServiceThread = new Thread(() => RunService());
