@@ -1,7 +1,7 @@
 // Stand-in for the Microsoft.Office.Uc type library (UCCollaborationLib), which no package
 // serves: the interfaces, delegates and enums that LansaTia and the Outlook stand-in use, each
 // interface with only the members that are called. The enums of the project's own copy
-// (001_LansaTia/src/Microsoft/Office/Uc/IMOfficeIntegration.cs) are compiled in beside it.
+// (LansaTia/src/Microsoft/Office/Uc/Enums.cs) are compiled in beside it.
 using System;
 
 namespace Microsoft.Office.Uc
