@@ -170,15 +170,15 @@ namespace LansaTia
 
             try
             {
-                RegistryKey hklm = null;
+                RegistryKey hkcu = null;
                 RegistryKey talriraKey = null;
 
-                try { hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64); }
+                try { hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64); }
                 catch (Exception e) { }
 
-                if (hklm == null) return;
+                if (hkcu == null) return;
 
-                try { talriraKey = hklm.OpenSubKey(keyPath, true); }
+                try { talriraKey = hkcu.OpenSubKey(keyPath, true); }
                 catch (Exception e) { }
 
                 if (talriraKey == null) return;
@@ -205,7 +205,7 @@ namespace LansaTia
                 }
                 else talriraKey.SetValue(context, 0, RegistryValueKind.DWord);
                 talriraKey.Close();
-                hklm.Close();
+                hkcu.Close();
             }
             catch (Exception e) { Log.Error($"Exception while processing TestCrashing hook: {e}"); }
         }
@@ -291,8 +291,7 @@ namespace LansaTia
         [STAThread]
         private static void Main(string[] args)
         {
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            currentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
             WinAPI.OutputDebugString("Starting");
 
@@ -511,7 +510,7 @@ namespace LansaTia
         private static void SanitizeDumps()
         {
             // 4 GiB = 4,294,967,296 bytes.
-            const long FOUR_GB = (long)(4L * 1024L * 1024L * 1024L);
+            const long FOUR_GB = 4L * 1024L * 1024L * 1024L;
 
             string[] dumpFiles = System.IO.Directory.GetFiles(Util.GetDumpsPath());
             System.Collections.Generic.List<string> files = new System.Collections.Generic.List<string>();

@@ -56,7 +56,7 @@ namespace LansaTia
 			Log.Debug("start im automation conversation");
 			string mode = null;
 
-			string videoUri = null;
+			string targetUri = null;
 
 			if(conversationMode == AutomationModalities.uiaConversationModeAudio)
 			{
@@ -82,7 +82,7 @@ namespace LansaTia
                 {
                     if (contextType == AutomationModalitySettings.uiaConversationContextRemoteEndpointUri)
                     {
-                        videoUri = contextDatas[i] as string;
+                        targetUri = contextDatas[i] as string;
                     }
 
                     i++;
@@ -90,23 +90,23 @@ namespace LansaTia
             }
             // Without a context URI, the first participant's extension is preferred, falling back
             // to the raw URI. An empty uris array throws here.
-            if(videoUri == null)
+            if(targetUri == null)
             {
                 IMContact imContact = Model.LookupIMData(Util.Normalize(uris[0]));
                 if (imContact != null && imContact.ExtPhone != null)
                 {
-                    videoUri = imContact.ExtPhone;
+                    targetUri = imContact.ExtPhone;
                 }
                 else
                 {
-                    videoUri = uris[0];
+                    targetUri = uris[0];
                 }
             }
 
 			// Nothing is sent for any other modality, since mode stays null.
-			if (mode != null && videoUri != null)
+			if (mode != null && targetUri != null)
 			{
-				App.Service.Send(new Service.EventCall(mode, videoUri));
+				App.Service.Send(new Service.EventCall(mode, targetUri));
 			}
 
 			return null;

@@ -251,7 +251,7 @@ namespace LansaTia
                     // plain string. One entry is given, tagged with locale 1033.
                     Array localesStringsCustomActivity = Array.CreateInstance(typeof(Microsoft.Office.Uc.ILocaleString), 1);
                     IMLocaleString localeString = new IMLocaleString();
-                    localeString.LocaleId = (int)1033;  // US English
+                    localeString.LocaleId = 1033;  // US English
                     localeString.Value = this.CustomActivity != null ? this.CustomActivity : Util.ActivityFromAvailability(this.Availability);
                     localesStringsCustomActivity.SetValue(localeString, 0);
                     return localesStringsCustomActivity;

@@ -269,11 +269,11 @@ namespace LansaTia
 		{
 			Log.Verbose("refreshing IM Providers registry");
 
-			bool team = MsTeams.CheckTeamsCoexist();
+			bool teamsCoexist = MsTeams.CheckTeamsCoexist();
 			RegistryKey imProvidersKey = null;
 
 			string name = "TalriraIMIntegration";
-			if (team)
+			if (teamsCoexist)
 			{
 				name = "Teams";
 			}

@@ -176,12 +176,11 @@ namespace LansaTia {
 			var availabilityChanged = false;
 			var nameChanged = false;
 			var picChanged = false;
-			var helpChanged = false;
+			var phoneChanged = false;
 			var emailsChanged = false;
-			var noteChanged = false;
+			var imAddressChanged = false;
 			var locationChanged = false;
 			var customActivityChanged = false;
-			var oldPhotoUrlFunctionValue = im.PhotoUrl;
 
 			if (remote == null) {
 				// set unknown
@@ -214,11 +213,11 @@ namespace LansaTia {
 					im.ExtPhone = remote.Data.Extension;
 				}
 				if (remote.Data.MobilePhone.Length > 0 && im.CellPhone != remote.Data.MobilePhone) {
-					helpChanged = true;
+					phoneChanged = true;
 					im.CellPhone = remote.Data.MobilePhone;
 				}
 				if (remote.Data.OfficePhone.Length > 0 && im.WorkPhone != remote.Data.OfficePhone) {
-					helpChanged = true;
+					phoneChanged = true;
 					im.WorkPhone = remote.Data.OfficePhone;
 				}
 				if (remote.Data.Email.Length > 0 && !im.Emails.Contains(remote.Data.Email)) {
@@ -315,7 +314,7 @@ namespace LansaTia {
 					im.Status = remote.Data.Presence.Status;
 				}
 			}
-			im.RaiseContactInformationChanged(availabilityChanged, nameChanged, helpChanged, picChanged, emailsChanged, noteChanged, locationChanged, customActivityChanged);
+			im.RaiseContactInformationChanged(availabilityChanged, nameChanged, phoneChanged, picChanged, emailsChanged, imAddressChanged, locationChanged, customActivityChanged);
 		}
 
 		private static void UpdateIMContactTeams(IMContact im, MsTeams.ContactData teamsContact) {
@@ -325,9 +324,9 @@ namespace LansaTia {
 			var availabilityChanged = false;
 			var nameChanged = false;
 			var picChanged = false;
-			var helpChanged = false;
+			var phoneChanged = false;
 			var emailsChanged = false;
-			var noteChanged = false;
+			var imAddressChanged = false;
 			var locationChanged = false;
 			var customActivityChanged = false;
 
@@ -352,7 +351,7 @@ namespace LansaTia {
 				im.Availability = teamsContact.Availability;
 			}
 
-			im.RaiseContactInformationChanged(availabilityChanged, nameChanged, helpChanged, picChanged, emailsChanged, noteChanged, locationChanged, customActivityChanged);
+			im.RaiseContactInformationChanged(availabilityChanged, nameChanged, phoneChanged, picChanged, emailsChanged, imAddressChanged, locationChanged, customActivityChanged);
 		}
 
 		private static void UpdateIMData() {
@@ -505,8 +504,6 @@ namespace LansaTia {
 
 				// copy image data to COM stream
 				if (photoData != null&& photoData.Length > 0) {
-					MemoryStream memoryStream = new MemoryStream();
-					memoryStream.Read(photoData, 0, photoData.Length);
 					IntPtr ip = Marshal.AllocHGlobal(photoData.Length);
 					Marshal.Copy(photoData, 0, ip, photoData.Length);
 					IStream stream;
@@ -606,16 +603,16 @@ namespace LansaTia {
 		}
 
 		private static void SaveRemoteCache() {
-			string domain = null;
+			string cacheDir = null;
 			lock (ContactsLock) {
-				domain = Util.GetCacheDirectory(Domain);
+				cacheDir = Util.GetCacheDirectory(Domain);
 			}
-			string path = domain + "\\contacts-remote.json";
+			string path = cacheDir + "\\contacts-remote.json";
 			Serilog.Log.Debug("writing remote cache to {0}...", path);
 			try {
-				Directory.CreateDirectory(domain);
+				Directory.CreateDirectory(cacheDir);
 			} catch (Exception e) {
-				Serilog.Log.Error("couldn't create directory {0}, exception: {1}", domain, e.Message);
+				Serilog.Log.Error("couldn't create directory {0}, exception: {1}", cacheDir, e.Message);
 			}
 			RemoteContactCache cache = new RemoteContactCache();
 			lock (ContactsLock) {
@@ -676,14 +673,14 @@ namespace LansaTia {
 		}
 
 		private static void SaveLocalCache() {
-			string domain = Util.GetHomePath() + "cache";
-			string path = domain + "\\contacts-local.json";
+			string cacheDir = Util.GetHomePath() + "cache";
+			string path = cacheDir + "\\contacts-local.json";
 			Serilog.Log.Debug("writing local cache to {0}...", path);
-			if (!Directory.Exists(domain)) {
+			if (!Directory.Exists(cacheDir)) {
 				try {
-					Directory.CreateDirectory(domain);
+					Directory.CreateDirectory(cacheDir);
 				} catch (Exception e) {
-					Serilog.Log.Error("couldn't create directory {0}, exception: {1}", domain, e.Message);
+					Serilog.Log.Error("couldn't create directory {0}, exception: {1}", cacheDir, e.Message);
 				}
 			}
 			LocalContactCache cache = new LocalContactCache();
@@ -876,10 +873,7 @@ namespace LansaTia {
 						continue;
 					}
 					x.Normalize();
-					var y = new LocalContact {
-						Data = x
-					};
-					LocalContacts[x.Id] = y;
+					LocalContacts[x.Id] = new LocalContact { Data = x };
 				}
 			}
 			RefreshLocalLookup();

@@ -48,14 +48,13 @@ namespace LansaTia
          {
             // Compares every tracked field except Lookups and IsNew, so a change to those alone
             // does not count as an update.
-            bool equal =
+            return
                Contact == other.Contact &&
                Uri == other.Uri &&
                Email == other.Email &&
                Availability == other.Availability &&
                DisplayName == other.DisplayName &&
                LocationName == other.LocationName;
-            return equal;
          }
 
          // synchronously fills contact info
@@ -138,7 +137,7 @@ namespace LansaTia
 
       #region Registry constants
 
-      private static String ImClassGuid = String.Format("{{{0}}}", "8B8B8DF0-1BA4-4D99-8184-C653D9B6B158");
+      private static String ImClassGuid = String.Format("{{{0}}}", IMOfficeIntegration.ClassId);
 
       #endregion
 
@@ -437,21 +436,21 @@ namespace LansaTia
                   }
                }
 
-               string oldIM = "";
+               string oldProcessName = "";
                try
                {
-                  oldIM = key.GetValue("ProcessName", oldIM).ToString();
+                  oldProcessName = key.GetValue("ProcessName", oldProcessName).ToString();
                }
                catch (Exception) { }
 
                // Same guard for the process name: OldProcessName only ever holds a name other than
                // LansaTia.exe.
-               if (!string.IsNullOrEmpty(oldIM) && oldIM != "LansaTia.exe")
+               if (!string.IsNullOrEmpty(oldProcessName) && oldProcessName != "LansaTia.exe")
                {
                   Log.Information("setting ProcessName values");
                   try
                   {
-                     key.SetValue("OldProcessName", oldIM);
+                     key.SetValue("OldProcessName", oldProcessName);
                      key.SetValue("ProcessName", "LansaTia.exe");
                   }
                   catch (Exception e)
@@ -477,7 +476,7 @@ namespace LansaTia
 
                try
                {
-                  key.SetValue("ProxyCount", (Int32)count);
+                  key.SetValue("ProxyCount", count);
                   key.Close();
                }
                catch (Exception e)
@@ -557,7 +556,7 @@ namespace LansaTia
 
                   try
                   {
-                     key.SetValue("ProxyCount", (Int32)(count - 1));
+                     key.SetValue("ProxyCount", count - 1);
                      key.Close();
                      continue;
                   }
@@ -580,16 +579,16 @@ namespace LansaTia
                }
 
                // check if need to restore
-               string oldIM = "";
+               string guid = "";
                try
                {
-                  oldIM = key.GetValue("GUID", oldIM).ToString();
+                  guid = key.GetValue("GUID", guid).ToString();
                }
                catch (Exception) { }
 
                // Restore runs only when the key still holds the proxy GUID, so a value changed
                // since setup is left alone.
-               if (oldIM.ToUpper() == ImClassGuid)
+               if (guid.ToUpper() == ImClassGuid)
                {
                   // Fallback used when OldGUID is absent, so GUID is never left pointing at the
                   // proxy after the last removal.

@@ -39,7 +39,6 @@ namespace LansaTia {
 			lock (Outlook.ContactsLock) {
 				foreach (var contact in contacts) {
 					if (Outlook.Contacts.ContainsKey (contact.Id)) {
-						var oldContact = Outlook.Contacts [contact.Id];
 						Outlook.Contacts [contact.Id] = contact;
 						cUpd.Add (contact);
 					} else {
@@ -50,8 +49,7 @@ namespace LansaTia {
 			}
 
 			// Example: 3 new and 2 replaced contacts give 5.
-			System.Int32 total = cNew.Count + cUpd.Count;
-			return total;
+			return cNew.Count + cUpd.Count;
 		}
 
 		/// <summary>

@@ -424,11 +424,6 @@ namespace LansaTia
             });
         }
 
-
-
-
-
-
         /// <summary>
         /// Maps the envelope's "message" field to a MessageKind. It loads the whole object to read
         /// that field, so it can only read JSON objects. Any other value throws

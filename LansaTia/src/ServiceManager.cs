@@ -25,14 +25,12 @@ namespace LansaTia
         public ServiceManager()
         {
             IsRunning = true;
-            var s = Service.ReadPortSettings();
-            Settings = s;
+            Settings = Service.ReadPortSettings();
         }
 
         private void SetupCfgWatcher()
         {
-            var s = Util.GetUserDataDirectory();
-            string path = s + "\\Talrira\\WIService";
+            string path = Util.GetUserDataDirectory() + "\\Talrira\\WIService";
             if(!Directory.Exists(path)) {
                 Log.Error("path '" + path + "' doesn't exist");
                 return;
@@ -120,7 +118,7 @@ namespace LansaTia
                             Log.Error("couldn't connect to service: " + e.Message);
                         }
                         NumConnectionErrors++;
-                        Thread.Sleep(3000);
+                        Thread.Sleep(Service.ReconnectTimeoutMs);
                     }
                 }
                 else
@@ -130,7 +128,7 @@ namespace LansaTia
                     if(CurrentService.IsDisconnected)
                     {
                         CurrentService = null;
-                        Thread.Sleep(3000);
+                        Thread.Sleep(Service.ReconnectTimeoutMs);
                         continue;
                     }
                 }
@@ -156,8 +154,7 @@ namespace LansaTia
             // share CurrentService.
             Disconnect();
             if (ServiceThread != null) ServiceThread.Join();
-            var s = Service.ReadPortSettings();
-            Settings = s;
+            Settings = Service.ReadPortSettings();
             ServiceThread = new Thread(() => RunService());
             // Background so a stuck loop never keeps the host process alive.
             ServiceThread.IsBackground = true;
