@@ -20,77 +20,77 @@ namespace LorroRix
         private Label copyrightLabel;
         private LinkLabel urlLabel;
         private PictureBox logoBox;
-        private float ppp;
+        private float scaleFactor;
 
         public AboutWindow()
         {
             // The factor is read once, before any control is created. Every position and size
             // below goes through Util.Scale with it, so a new control has to do the same to line
             // up with the rest.
-            ppp = Util.GetScaleFactor(this);
+            scaleFactor = Util.GetScaleFactor(this);
             String[] version = Assembly.GetExecutingAssembly().GetName().Version.ToString().Split('.');
 
             Font defFont = SystemFonts.DefaultFont;
 
             headerLabel = new Label();
-            headerLabel.Text = String.Format($"Talrira Outlook Integration");
-            headerLabel.Top = Util.Scale(20, ppp);
-            headerLabel.Left = Util.Scale(150, ppp);
-            headerLabel.Width = Util.Scale(400, ppp);
-            headerLabel.Height = Util.Scale(34, ppp);
+            headerLabel.Text = "Talrira Outlook Integration";
+            headerLabel.Top = Util.Scale(20, scaleFactor);
+            headerLabel.Left = Util.Scale(150, scaleFactor);
+            headerLabel.Width = Util.Scale(400, scaleFactor);
+            headerLabel.Height = Util.Scale(34, scaleFactor);
             headerLabel.Font = new Font(defFont.FontFamily, 18, FontStyle.Bold);
 
             versionLabel = new Label();
-            versionLabel.Text = String.Format($"Version {version[0]}.{version[1]}.{version[2]}");
-            versionLabel.Top = Util.Scale(50, ppp);
-            versionLabel.Left = Util.Scale(150, ppp);
-            versionLabel.Width = Util.Scale(200, ppp);
-            versionLabel.Height = Util.Scale(23, ppp);
+            versionLabel.Text = $"Version {version[0]}.{version[1]}.{version[2]}";
+            versionLabel.Top = Util.Scale(50, scaleFactor);
+            versionLabel.Left = Util.Scale(150, scaleFactor);
+            versionLabel.Width = Util.Scale(200, scaleFactor);
+            versionLabel.Height = Util.Scale(23, scaleFactor);
             versionLabel.Font = new Font(defFont.FontFamily, 13, FontStyle.Regular);
             versionLabel.ForeColor = Color.DimGray;
 
             copyrightLabel = new Label();
-            copyrightLabel.Text = String.Format($"2015-2026 © All Rights Reserved Talrira Srl");
-            copyrightLabel.Top = Util.Scale(90, ppp);
-            copyrightLabel.Left = Util.Scale(150, ppp);
-            copyrightLabel.Width = Util.Scale(400, ppp);
-            copyrightLabel.Height = Util.Scale(23, ppp);
+            copyrightLabel.Text = "2015-2026 © All Rights Reserved Talrira Srl";
+            copyrightLabel.Top = Util.Scale(90, scaleFactor);
+            copyrightLabel.Left = Util.Scale(150, scaleFactor);
+            copyrightLabel.Width = Util.Scale(400, scaleFactor);
+            copyrightLabel.Height = Util.Scale(23, scaleFactor);
             copyrightLabel.Font = new Font(defFont.FontFamily, 13);
 
             urlLabel = new LinkLabel();
-            urlLabel.Text = String.Format($"www.talrira.com");
-            urlLabel.Top = Util.Scale(135, ppp);
-            urlLabel.Left = Util.Scale(26, ppp);
-            urlLabel.Width = Util.Scale(200, ppp);
-            urlLabel.Height = Util.Scale(20, ppp);
+            urlLabel.Text = "www.talrira.com";
+            urlLabel.Top = Util.Scale(135, scaleFactor);
+            urlLabel.Left = Util.Scale(26, scaleFactor);
+            urlLabel.Width = Util.Scale(200, scaleFactor);
+            urlLabel.Height = Util.Scale(20, scaleFactor);
             urlLabel.Font = new Font(defFont.FontFamily, 10.0f, FontStyle.Regular);
             urlLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(OnUrlClicked);
 
             logsButton = new Button();
             logsButton.Text = "Logs";
-            logsButton.Left = Util.Scale(341, ppp);
-            logsButton.Top = Util.Scale(128, ppp);
-            logsButton.Width = Util.Scale(90, ppp);
-            logsButton.Height = Util.Scale(32, ppp);
+            logsButton.Left = Util.Scale(341, scaleFactor);
+            logsButton.Top = Util.Scale(128, scaleFactor);
+            logsButton.Width = Util.Scale(90, scaleFactor);
+            logsButton.Height = Util.Scale(32, scaleFactor);
             logsButton.Click += new EventHandler(OnLogsClicked);
 
             closeButton = new Button();
             closeButton.Text = "Close";
-            closeButton.Left = Util.Scale(450, ppp);
-            closeButton.Top = Util.Scale(128, ppp);
-            closeButton.Width = Util.Scale(90, ppp);
-            closeButton.Height = Util.Scale(32, ppp);
+            closeButton.Left = Util.Scale(450, scaleFactor);
+            closeButton.Top = Util.Scale(128, scaleFactor);
+            closeButton.Width = Util.Scale(90, scaleFactor);
+            closeButton.Height = Util.Scale(32, scaleFactor);
             closeButton.Click += new EventHandler(OnCloseClicked);
 
             logoBox = new PictureBox();
-            logoBox.Width = Util.Scale(100, ppp);
-            logoBox.Height = Util.Scale(100, ppp);
+            logoBox.Width = Util.Scale(100, scaleFactor);
+            logoBox.Height = Util.Scale(100, scaleFactor);
             logoBox.SizeMode = PictureBoxSizeMode.StretchImage;
-            logoBox.Top = Util.Scale(20, ppp);
-            logoBox.Left = Util.Scale(28, ppp);
+            logoBox.Top = Util.Scale(20, scaleFactor);
+            logoBox.Left = Util.Scale(28, scaleFactor);
             // The logo is pre-resized with high-quality filtering to the box's own scaled width
             // and height, so StretchImage has no further stretching left to do.
-            logoBox.Image = ResizeImage(Resources.talrira_oi_logo, Util.Scale(100, ppp), Util.Scale(100, ppp));
+            logoBox.Image = ResizeImage(Resources.talrira_oi_logo, Util.Scale(100, scaleFactor), Util.Scale(100, scaleFactor));
 
             Controls.Add(headerLabel);
             Controls.Add(versionLabel);
@@ -100,8 +100,8 @@ namespace LorroRix
             Controls.Add(closeButton);
             Controls.Add(logoBox);
 
-            this.Width = Util.Scale(565, ppp);
-            this.Height = Util.Scale(218, ppp);
+            this.Width = Util.Scale(565, scaleFactor);
+            this.Height = Util.Scale(218, scaleFactor);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;

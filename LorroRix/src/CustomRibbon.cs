@@ -6,7 +6,6 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Serilog;
 using LansaTia;
-using Application = Microsoft.Office.Interop.Outlook.Application;
 using Exception = System.Exception;
 using Office = Microsoft.Office;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -277,7 +276,7 @@ namespace LorroRix
             IntPtr ribbonControlParentHWnd = new IntPtr(0);
             try
             {
-                var app = (Application)Globals.ThisAddIn.Application;
+                var app = Globals.ThisAddIn.Application;
                 var window = app.ActiveWindow();
                 if( window != null)
                 {
@@ -313,7 +312,7 @@ namespace LorroRix
             IntPtr ribbonControlParentHWnd = new IntPtr(0);
             try
             {
-                var app = (Application)Globals.ThisAddIn.Application;
+                var app = Globals.ThisAddIn.Application;
                 var window = app.ActiveWindow();
                 if (window != null)
                 {
@@ -329,10 +328,10 @@ namespace LorroRix
                 Serilog.Log.Error("couldn't get active window handle: {0}", e.Message);
             }
 
-            var settingsForm = new AboutWindow();
-            settingsForm.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            settingsForm.ShowDialog(new SettingsWindow.SimpleWindow { Handle = ribbonControlParentHWnd });
-            settingsForm.Dispose();
+            var aboutForm = new AboutWindow();
+            aboutForm.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+            aboutForm.ShowDialog(new SettingsWindow.SimpleWindow { Handle = ribbonControlParentHWnd });
+            aboutForm.Dispose();
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace LorroRix
             // with a file version containing : 
             // just event folder entries
 
-            int VERSION = 1;	// expected file version
+            int VERSION = AddinProtocol.SettingsData.CurrentVersion;	// expected file version
 
             Log.Information(string.Format("Expected file version: {0}", VERSION));
 
@@ -46,7 +46,7 @@ namespace LorroRix
                     settingsPath = OldSettingsPath;
                 }
 
-                var content = (AddinProtocol.SettingsData)null;
+                AddinProtocol.SettingsData content = null;
 
                 try
                 {

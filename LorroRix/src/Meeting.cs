@@ -81,30 +81,29 @@ namespace LorroRix
 
         static void AppendConferenceText_Collaboration(Microsoft.Office.Interop.Outlook.AppointmentItem item, ConferenceData_Collaboration data, Dictionary<string, DialInData> dialInNumbers, string language)
         {
-            var locale = language;
             var resultLanguage = "en";
             var countryKeys = new List<string>();
 
             // The language picks both the string table and the dial-in countries: "de" lists
             // Germany and Austria, "en-us" lists US and Canada, and any other value falls back to
             // "en" with Great Britain.
-            if (locale == "it") {
+            if (language == "it") {
                 resultLanguage = "it";
                 countryKeys.Add("it");
-            } else if (locale == "fr") {
+            } else if (language == "fr") {
                 resultLanguage = "fr";
                 countryKeys.Add("fr");
-            } else if (locale == "de") {
+            } else if (language == "de") {
                 resultLanguage = "de";
                 countryKeys.Add("de");
                 countryKeys.Add("at");
-            } else if (locale == "es") {
+            } else if (language == "es") {
                 resultLanguage = "es";
                 countryKeys.Add("es");
-            } else if (locale == "et") {
+            } else if (language == "et") {
                 resultLanguage = "et";
                 countryKeys.Add("ee");
-            } else if (locale == "en-us") {
+            } else if (language == "en-us") {
                 resultLanguage = "en-us";
                 countryKeys.Add("us");
                 countryKeys.Add("ca");
@@ -256,8 +255,8 @@ namespace LorroRix
             selection.InsertAfter("Please join the meeting at your scheduled time using the link: ");
             selection.EndKey(Microsoft.Office.Interop.Word.WdUnits.wdLine);
 
-            var channelUrl1 = $"https://{domain}/inbox/{channelId}?join";
-            doc.Hyperlinks.Add(selection.Range, channelUrl1, missing, missing, channelUrl1, missing);
+            var joinUrl = $"https://{domain}/inbox/{channelId}?join";
+            doc.Hyperlinks.Add(selection.Range, joinUrl, missing, missing, joinUrl, missing);
 
             selection.EndKey(Microsoft.Office.Interop.Word.WdUnits.wdLine);
 
@@ -310,37 +309,37 @@ namespace LorroRix
 
         public static void ShowErrorMessage(string error, bool isNew, IntPtr hWnd)
         {
-            var wn = "Talrira Conference";
+            var meetingName = "Talrira Conference";
             if (!ThisAddIn.IsCollaboration6()) {
-                wn = "Talrira Meeting";
+                meetingName = "Talrira Meeting";
             }
 
-            var pn = "UC-Business";
+            var licenseName = "UC-Business";
             if (ThisAddIn.IsXbees()) {
-                pn = "x-bees-Standard";
+                licenseName = "x-bees-Standard";
             } else if (ThisAddIn.IsXhoppers()) {
-                pn = "HelperHopper";
+                licenseName = "HelperHopper";
             }
 
-            var wnd = new ThisAddIn.MessageBoxParent(hWnd);
+            var owner = new ThisAddIn.MessageBoxParent(hWnd);
             var icon = MessageBoxIcon.Error;
             Log.Information($"Showing error: {error}");
 
             string text = "Unsupported operation";
             if (error == "timeout") {
-                text = $"Collaboration is not connected.\nLog in to your Collaboration account and keep it open while creating {wn}.";
+                text = $"Collaboration is not connected.\nLog in to your Collaboration account and keep it open while creating {meetingName}.";
             } else if (error == "not_supported") {
-                text = $"Unsupported PBX version.\nTo create {wn}, the PBX has to be upgraded to version 6.02.20230116.1 or higher.\nContact your system administrator for further details.";
+                text = $"Unsupported PBX version.\nTo create {meetingName}, the PBX has to be upgraded to version 6.02.20230116.1 or higher.\nContact your system administrator for further details.";
             } else if (error == "wrong_license") {
                 // A licence problem is shown as information, not as an error.
-                text = $"No permission to create {wn}.\nYou have to be assigned with min. {pn} license.\nContact your system administrator for further details.";
+                text = $"No permission to create {meetingName}.\nYou have to be assigned with min. {licenseName} license.\nContact your system administrator for further details.";
                 icon = MessageBoxIcon.Information;
             }
 
             // Existing meetings fail silently and only log the error, so repeated edits do not
             // raise the same box again.
             if (isNew) {
-                MessageBox.Show(wnd, text ?? "", "Talrira", MessageBoxButtons.OK, icon);
+                MessageBox.Show(owner, text ?? "", "Talrira", MessageBoxButtons.OK, icon);
             }
         }
         #endregion
@@ -424,8 +423,8 @@ namespace LorroRix
                 var resolvedUser = currentUser.AddressEntry.Type.ToUpper() == "EX" ? currentUser.AddressEntry.GetExchangeUser().PrimarySmtpAddress : currentUser.Address;
                 Log.Information($"Add/modify meeting for user {resolvedUser}");
 
-                var tail = "";
-                var channelId = "";
+                var pin = "";
+                var room = "";
                 var parts = (item.Location ?? "").Split(':');
                 for (int i = 0; i < parts.Length; ++i) {
                     parts[i] = parts[i].Trim();
@@ -435,14 +434,14 @@ namespace LorroRix
                 // this prefix; a PIN or room holding a colon yields more parts and is then treated
                 // as a new meeting.
                 if (parts.Length == 3 && parts[0] == "Talrira Collaboration" && !string.IsNullOrWhiteSpace(parts[1]) && !string.IsNullOrWhiteSpace(parts[2])) {
-                    tail = parts[2]; // The 3rd part is PIN-code or room number 
-                    channelId = parts[1]; // The 2nd part is a conference id
+                    pin = parts[2]; // The 3rd part is the PIN-code
+                    room = parts[1]; // The 2nd part is the room
                 }
 
                 // A meeting counts as new when either the room or the PIN is missing from the
                 // location; only new meetings get their location and body written, and only new
                 // meetings show error boxes.
-                var isNew = string.IsNullOrEmpty(tail) || string.IsNullOrEmpty(channelId);
+                var isNew = string.IsNullOrEmpty(pin) || string.IsNullOrEmpty(room);
 
                 var attrs = "";
 
@@ -452,19 +451,17 @@ namespace LorroRix
                     attrs += $"olType={item.GetRecurrencePattern().RecurrenceType.ToString()}";
                 }
 
-                var manager = ThisAddIn.Service;
-                
-                var response = manager.SendConferenceRequest_Collaboration(
+                var response = ThisAddIn.Service.SendConferenceRequest_Collaboration(
                     new ConferenceRequest_Collaboration() {
                         Id = string.IsNullOrEmpty(item.EntryID) ? "0000" : item.EntryID,
 
                         ResponseCallback = null,
                         Conference = new ConferenceData_Collaboration() {
-                            Room = channelId,
-                            Pin = tail,
+                            Room = room,
+                            Pin = pin,
                             Password = "",
                             PasswordPin = "",
-                            PasswordChanged = string.IsNullOrWhiteSpace(channelId), // only send room password along with room name to create room
+                            PasswordChanged = string.IsNullOrWhiteSpace(room), // only send room password along with room name to create room
                             Subject = string.IsNullOrWhiteSpace(item.Subject) ? "Conference" : item.Subject,
                             Owner = resolvedUser,
                             Participants = null,
@@ -475,13 +472,12 @@ namespace LorroRix
                 if (response != null) {
                     Log.Information($"Received conference response");
 
-                    var resp = response as ConferenceResponse_Collaboration;
-                    if (!string.IsNullOrEmpty(resp.Error)) {
-                        ShowErrorMessage(resp.Error, isNew, hWnd);
+                    if (!string.IsNullOrEmpty(response.Error)) {
+                        ShowErrorMessage(response.Error, isNew, hWnd);
                     } else {
                         // An empty room without an error field is reported as "timeout", the same
                         // wording as a lost connection.
-                        if (string.IsNullOrWhiteSpace(resp.Conference.Room)) {
+                        if (string.IsNullOrWhiteSpace(response.Conference.Room)) {
                             ShowErrorMessage("timeout", isNew, hWnd);
                             return; // it'll be our first response
                         }
@@ -490,8 +486,8 @@ namespace LorroRix
                             // The format written here must match the three-part parse above, or
                             // the next change would be treated as new and create another
                             // conference.
-                            item.Location = $"Talrira Collaboration: {resp.Conference.Room}:{resp.Conference.Pin}";
-                            AppendConferenceText_Collaboration(item, resp.Conference, resp.DialInNumbers, resp.Language);
+                            item.Location = $"Talrira Collaboration: {response.Conference.Room}:{response.Conference.Pin}";
+                            AppendConferenceText_Collaboration(item, response.Conference, response.DialInNumbers, response.Language);
                         }
                     }
                 }
@@ -646,8 +642,7 @@ namespace LorroRix
                 }
 
                 Log.Information(@"Sending conference request (x-bees)");
-                ServiceManager manager = ThisAddIn.Service;
-                manager.SendConferenceRequest_Xbees(new ConferenceRequest_Xbees() { 
+                ThisAddIn.Service.SendConferenceRequest_Xbees(new ConferenceRequest_Xbees() { 
                     ResponseCallback = null,
                     ChannelId = channelId,
                     Subject = string.IsNullOrEmpty(item.Subject) ? "Outlook Meeting" : item.Subject,

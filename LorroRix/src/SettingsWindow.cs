@@ -19,7 +19,7 @@ namespace LorroRix
         private Button okButton;
         private Button cancelButton;
         private List<string> keys = new List<string>();
-        private float ppp;
+        private float scaleFactor;
 
         /// <summary>
         /// Owner window given by its handle, for ShowDialog.
@@ -31,35 +31,35 @@ namespace LorroRix
 
         public SettingsWindow()
         {
-            ppp = Util.GetScaleFactor(this);
+            scaleFactor = Util.GetScaleFactor(this);
 
             foldersList = new CheckedListBox();
-            foldersList.Left = Util.Scale(12, ppp);
-            foldersList.Top = Util.Scale(12, ppp);
-            foldersList.Width = Util.Scale(440, ppp);
-            foldersList.Height = Util.Scale(260, ppp);
+            foldersList.Left = Util.Scale(12, scaleFactor);
+            foldersList.Top = Util.Scale(12, scaleFactor);
+            foldersList.Width = Util.Scale(440, scaleFactor);
+            foldersList.Height = Util.Scale(260, scaleFactor);
             foldersList.CheckOnClick = true;
 
             syncNewBox = new CheckBox();
             syncNewBox.Text = "Sync new calendars";
-            syncNewBox.Left = Util.Scale(12, ppp);
-            syncNewBox.Top = Util.Scale(282, ppp);
-            syncNewBox.Width = Util.Scale(250, ppp);
+            syncNewBox.Left = Util.Scale(12, scaleFactor);
+            syncNewBox.Top = Util.Scale(282, scaleFactor);
+            syncNewBox.Width = Util.Scale(250, scaleFactor);
 
             okButton = new Button();
             okButton.Text = "OK";
-            okButton.Left = Util.Scale(266, ppp);
-            okButton.Top = Util.Scale(312, ppp);
-            okButton.Width = Util.Scale(90, ppp);
-            okButton.Height = Util.Scale(30, ppp);
+            okButton.Left = Util.Scale(266, scaleFactor);
+            okButton.Top = Util.Scale(312, scaleFactor);
+            okButton.Width = Util.Scale(90, scaleFactor);
+            okButton.Height = Util.Scale(30, scaleFactor);
             okButton.Click += new EventHandler(OnOkClicked);
 
             cancelButton = new Button();
             cancelButton.Text = "Cancel";
-            cancelButton.Left = Util.Scale(362, ppp);
-            cancelButton.Top = Util.Scale(312, ppp);
-            cancelButton.Width = Util.Scale(90, ppp);
-            cancelButton.Height = Util.Scale(30, ppp);
+            cancelButton.Left = Util.Scale(362, scaleFactor);
+            cancelButton.Top = Util.Scale(312, scaleFactor);
+            cancelButton.Width = Util.Scale(90, scaleFactor);
+            cancelButton.Height = Util.Scale(30, scaleFactor);
             cancelButton.DialogResult = DialogResult.Cancel;
 
             EventFolders.Visit(delegate (AddinProtocol.SettingsData settings)
@@ -79,8 +79,8 @@ namespace LorroRix
 
             this.AcceptButton = okButton;
             this.CancelButton = cancelButton;
-            this.Width = Util.Scale(480, ppp);
-            this.Height = Util.Scale(390, ppp);
+            this.Width = Util.Scale(480, scaleFactor);
+            this.Height = Util.Scale(390, scaleFactor);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
