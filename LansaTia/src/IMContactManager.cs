@@ -37,14 +37,14 @@ namespace LansaTia
 			succeededOperation = new IMContactManagerAsyncOperation(true);
 			failedOperation = new IMContactManagerAsyncOperation(false);
 
-			BuildContacts();
+			BuildGroups();
 		}
 
 		~IMContactManager()
 		{
 		}
 
-		internal void BuildContacts()
+		internal void BuildGroups()
 		{
 			LocalGroup = new IMContactGroup("local_group", "Local Group", Microsoft.Office.Uc.GroupType.ucFavoriteContacts);
 			LocalGroupCollection = new IMContactGroupCollection();
